@@ -41,7 +41,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         {
             Logger.Info("PreserveAndroidUserData Start");
             string vmDir = Path.Combine(dataDir, "Android");
-            string tempPath = Path.GetTempPath();
+            string tempPath = Environment.GetEnvironmentVariable("TEMP");
             string dataSparseFile = Path.Combine(vmDir, "Data.fs");
             string sdCardSparseFile = Path.Combine(vmDir, "SDCard.fs");
             string dataSparseLargeFile = Path.Combine(vmDir, "Data.sparsefs");
@@ -98,9 +98,9 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
             else if (isDataStoredInSparseLargeFile)
             {
-                bool returnvalue = InstallerUtils.CopyDir(dataSparseLargeFile, dataSparseTempPath, false);
+                bool returnvalue = CopyDir(dataSparseLargeFile, dataSparseTempPath, false);
                 if (returnvalue)
-                    returnvalue = InstallerUtils.CopyDir(sdCardSparseLargeFile, sdCardSparseTempPath, false);
+                    returnvalue = CopyDir(sdCardSparseLargeFile, sdCardSparseTempPath, false);
 
                 if (!returnvalue)
                 {
@@ -252,10 +252,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
 
             // The results of these copies are ignored.
-            InstallerUtils.CopyDir(appsyncPath, appsyncBackupPath, false);
-            InstallerUtils.CopyDir(libraryPath, libraryBackupPath, false);
-            InstallerUtils.CopyDir(sharedFolderPath, sharedFolderBackupPath, false);
-            InstallerUtils.CopyDir(gadgetPath, gadgetBackupPath, false);
+            CopyDir(appsyncPath, appsyncBackupPath, false);
+            CopyDir(libraryPath, libraryBackupPath, false);
+            CopyDir(sharedFolderPath, sharedFolderBackupPath, false);
+            CopyDir(gadgetPath, gadgetBackupPath, false);
         }
 
         /// <summary>
@@ -363,19 +363,19 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             // not found. The calls are outside the try, so their exceptions reach the caller.
             string srcAppSyncPath = Path.Combine(gadgetDataDirPath, srcAppSync);
             string backupAppSyncPath = tempPath + "\\BST_" + InstallerUtils.GetDir(srcAppSyncPath) + "_backup";
-            InstallerUtils.CopyDir(backupAppSyncPath, srcAppSyncPath, true);
+            CopyDir(backupAppSyncPath, srcAppSyncPath, true);
 
             string srcLibraryPath = Path.Combine(gadgetDataDirPath, srcLibrary);
             string backupLibraryPath = tempPath + "\\BST_" + InstallerUtils.GetDir(srcLibraryPath) + "_backup";
-            InstallerUtils.CopyDir(backupLibraryPath, srcLibraryPath, true);
+            CopyDir(backupLibraryPath, srcLibraryPath, true);
 
             string srcSharedFolderPath = Path.Combine(gadgetDataDirPath, srcSharedFolder);
             string backupSharedFolderPath = tempPath + "\\BST_" + InstallerUtils.GetDir(srcSharedFolderPath) + "_backup";
-            InstallerUtils.CopyDir(backupSharedFolderPath, srcSharedFolderPath, true);
+            CopyDir(backupSharedFolderPath, srcSharedFolderPath, true);
 
             string srcInputMapperPath = Path.Combine(gadgetDataDirPath, srcInputMapper);
             string backupInputMapperPath = tempPath + "\\BST_" + InstallerUtils.GetDir(srcInputMapperPath) + "_backup";
-            InstallerUtils.CopyDir(backupInputMapperPath, srcInputMapperPath, true);
+            CopyDir(backupInputMapperPath, srcInputMapperPath, true);
             Logger.Info("RestoreGadgetUserData end.");
             return true;
         }
@@ -383,9 +383,6 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         internal bool RestoreAndroidUserData(InstallerProperties installerProperties)
         {
             Logger.Info("RestoreAndroidUserData called.");
-            // Backups are looked up under the TEMP variable, but PreserveAndroidUserData writes
-            // them under Path.GetTempPath(). That call checks TMP first, so both sides agree only
-            // when TMP and TEMP name the same folder.
             string tempPath = Environment.GetEnvironmentVariable("TEMP");
             try
             {

@@ -5,6 +5,7 @@ using BrilaLix.hyperDroid.Common;
 
 namespace BrilaLix.hyperDroid.Installer
 {
+	using InstallerUtils = global::BrilaLix.hyperDroid.InstallerUtils.InstallerUtils;
 	class CreateBackup
 	{
 		private BackgroundWorker bwInstallProduct;

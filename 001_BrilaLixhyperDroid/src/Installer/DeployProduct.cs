@@ -9,6 +9,7 @@ using BrilaLix.hyperDroid.Common;
 
 namespace BrilaLix.hyperDroid.Installer
 {
+	using InstallerUtils = global::BrilaLix.hyperDroid.InstallerUtils.InstallerUtils;
 	class DeployProduct
 	{
 		private InstallerProperties installerProperties;

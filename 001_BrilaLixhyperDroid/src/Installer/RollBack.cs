@@ -8,6 +8,7 @@ using System.ComponentModel;
 
 namespace BrilaLix.hyperDroid.Installer
 {
+    using InstallerUtils = global::BrilaLix.hyperDroid.InstallerUtils.InstallerUtils;
     class RollBack
     {
         private BackgroundWorker bwInstallProduct;

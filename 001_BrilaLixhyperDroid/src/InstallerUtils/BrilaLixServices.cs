@@ -1,5 +1,4 @@
 using BrilaLix.hyperDroid.Common;
-using BrilaLix.hyperDroid.Common.CommandLine;
 using Microsoft.Win32;
 using System;
 using System.IO;

@@ -206,5 +206,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         {
             get { return Thread.CurrentThread.CurrentCulture.Name; }
         }
+
+        public enum InstallFailureCodes
+        {
+            COPY_HDPLUS_DRIVER_FILES_TO_INSTALL_DIR_FAILED = -19
+        }
     }
 }

@@ -7,7 +7,6 @@ using BrilaLix.hyperDroid.InstallerUtils;
 using Microsoft.Win32;
 using BrilaLix.hyperDroid.Locale;
 using BrilaLix.hyperDroid.Device;
-using BrilaLix.hyperDroid.Locale.JSONParser;
 using Strings = BrilaLix.hyperDroid.Locale.Strings;
 
 namespace BrilaLix.hyperDroid.PreInstallChecker
