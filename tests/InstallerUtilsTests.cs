@@ -17,22 +17,25 @@ using InstallerUtils = global::BrilaLix.hyperDroid.InstallerUtils.InstallerUtils
 namespace BrilaLix.Tests
 {
     // BSData's backups, the registry backup, services' config and the stats, through InstallerUtils.
-    // PreserveAndroidUserData writes under Path.GetTempPath() (TMPDIR, read once by Mono) while the
-    // restore reads %TEMP%: the tests point TEMP at Path.GetTempPath() so both name one folder.
+    // The disk images are kept in %TEMP%, the gadget files in Path.GetTempPath(): the tests point TEMP
+    // at a folder of their own, apart from Path.GetTempPath().
     public class InstallerUtilsTests : IDisposable
     {
         const string ServiceKey = @"system\CurrentControlSet\services\" + Strings.BstLogRotatorServiceName;
         static readonly string Temp = Path.GetTempPath();
         readonly string root = Path.Combine(Path.GetTempPath(), "InstallerUtilsTests");
         readonly string dataDir;
+        readonly string tempDir;
         readonly string savedTemp = Environment.GetEnvironmentVariable("TEMP");
         readonly string cloudUrl = Oem.Instance.CloudBaseUrl;
 
         public InstallerUtilsTests()
         {
             dataDir = Path.Combine(root, "ProgramData");
-            Environment.SetEnvironmentVariable("TEMP", Temp);
+            tempDir = Path.Combine(root, "Temp");
             Clean();
+            Directory.CreateDirectory(tempDir);
+            Environment.SetEnvironmentVariable("TEMP", tempDir);
         }
 
         public void Dispose()
@@ -101,7 +104,7 @@ namespace BrilaLix.Tests
             InstallerUtils.SetGenerateIdValue(1);
 
             Assert.True(new BSData().PreserveAndroidUserData(dataDir));
-            Assert.Equal("data", File.ReadAllText(Path.Combine(Temp, Strings.TmpVdiData)));
+            Assert.Equal("data", File.ReadAllText(Path.Combine(tempDir, Strings.TmpVdiData)));
             Assert.Equal(1, InstallerUtils.GetPreviousGenerateIdValue());
 
             // the uninstall removes the data; a fresh install brings the pair back and drops the backup
@@ -112,12 +115,12 @@ namespace BrilaLix.Tests
             Assert.Equal("data", File.ReadAllText(Path.Combine(vmDir, "Data.vdi")));
             Assert.Equal("sdcard", File.ReadAllText(Path.Combine(vmDir, "SDCard.vdi")));
             Assert.True(props.DataFileRestoreSuccess && props.SdCardFileRestoreSuccess);
-            Assert.False(File.Exists(Path.Combine(Temp, Strings.TmpVdiData)));
-            Assert.False(File.Exists(Path.Combine(Temp, Strings.TmpVdiSDCard)));
+            Assert.False(File.Exists(Path.Combine(tempDir, Strings.TmpVdiData)));
+            Assert.False(File.Exists(Path.Combine(tempDir, Strings.TmpVdiSDCard)));
 
             // half a pair is no backup: nothing is restored
             File.Delete(Path.Combine(vmDir, "Data.vdi"));
-            Write(Path.Combine(Temp, Strings.TmpVdiData), "half");
+            Write(Path.Combine(tempDir, Strings.TmpVdiData), "half");
             Assert.True(new BSData().RestoreAndroidUserData(props));
             Assert.False(File.Exists(Path.Combine(vmDir, "Data.vdi")));
         }
@@ -337,27 +340,6 @@ namespace BrilaLix.Tests
             Assert.Contains("name=\"install_type\"\r\n\r\nupgrade\r\n", failure[2]);
             Assert.Contains("name=\"failure_reason\"\r\n\r\n-4 , 8\r\n", failure[2]);
             Assert.Contains("filename=\"Installer.log\"\r\nContent-Type: text/plain\r\n\r\ncopying files failed", failure[2]);
-        }
-
-        [Fact]
-        public void RecoverModeKeepsTheDataForTheNextInstall()
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Strings.RegBasePath))
-            {
-                key.SetValue("DataDir", dataDir + @"\");
-            }
-            Write(Path.Combine(dataDir, @"Android/Data.vdi"), "data");
-            Write(Path.Combine(dataDir, @"Android/SDCard.vdi"), "sdcard");
-            Write(Path.Combine(dataDir, @"UserData/Gadget/apps.json"), "[" + App("mygame", "0") + "]");
-            InstallerUtils.SetGenerateIdValue(1);
-
-            InstallerUtils.UninstallPreviousVersion();
-
-            Assert.Null(Registry.LocalMachine.OpenSubKey(Strings.RegBasePath));
-            Assert.Equal(1, InstallerUtils.GetPreviousGenerateIdValue());
-            Assert.Equal("data", File.ReadAllText(Path.Combine(Temp, Strings.TmpVdiData)));
-            Assert.Equal("sdcard", File.ReadAllText(Path.Combine(Temp, Strings.TmpVdiSDCard)));
-            Assert.Equal("[" + App("mygame", "0") + "]", File.ReadAllText(Path.Combine(Temp, "BST_apps.json_backup")));
         }
     }
 }

@@ -384,6 +384,7 @@ namespace BrilaLix.hyperDroid.Installer
                     string lang = latLong.Substring(latLong.IndexOf(",") + 1);
                     guestsAndroidConfigKey.SetValue("GpsLatitude", lat);
                     guestsAndroidConfigKey.SetValue("GpsLongitude", lang);
+                    Logger.Info("GpsLatitude set to {0} and GpsLongitude set to {1}", lat, lang);
                 }
             }
             catch (Exception ex)
