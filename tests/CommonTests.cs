@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using BrilaLix.hyperDroid.Common;
 using BrilaLix.hyperDroid.InstallerUtils;
@@ -262,50 +260,25 @@ namespace BrilaLix.Tests
         [Fact]
         public void ClientPostsFormFieldsAndUploadsFieldsWithTheFile()
         {
-            int port;
-            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string url = string.Format("http://127.0.0.1:{0}/stats/installstats", port);
-            List<string> bodies = new List<string>();
-            List<string> types = new List<string>();
-            using (HttpListener listener = new HttpListener())
+            Dictionary<string, string> fields = new Dictionary<string, string> { { "install_status", "FAILED" }, { "failure_reason", "-6 , 32" } };
+            string logFile = Path.Combine(dir, "Installer.log");
+            File.WriteAllText(logFile, "line one\nline {two}\n");
+            List<string> requests = TestHelpers.CaptureRequests(2, baseUrl =>
             {
-                listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
-                listener.Start();
-                Thread server = new Thread(() =>
-                {
-                    for (int i = 0; i < 2; i++)
-                    {
-                        HttpListenerContext ctx = listener.GetContext();
-                        types.Add(ctx.Request.ContentType);
-                        using (StreamReader reader = new StreamReader(ctx.Request.InputStream))
-                        {
-                            bodies.Add(reader.ReadToEnd());
-                        }
-                        byte[] answer = Encoding.UTF8.GetBytes("ok" + i);
-                        ctx.Response.OutputStream.Write(answer, 0, answer.Length);
-                        ctx.Response.Close();
-                    }
-                });
-                server.Start();
-                Dictionary<string, string> fields = new Dictionary<string, string> { { "install_status", "FAILED" }, { "failure_reason", "-6 , 32" } };
+                string url = baseUrl + "/stats/installstats";
                 Assert.Equal("ok0", HTTP.Client.Post(url, fields, null, false, 10000));
-
-                string logFile = Path.Combine(dir, "Installer.log");
-                File.WriteAllText(logFile, "line one\nline {two}\n");
                 using (new FileStream(logFile, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
                 {
                     Assert.Equal("ok1", HTTP.Client.HTTPGaeFileUploader(url, fields, null, logFile, "text/plain", false));
                 }
-                server.Join();
-            }
-            Assert.Equal("application/x-www-form-urlencoded", types[0]);
-            Assert.Equal("install_status=FAILED&failure_reason=-6%20%2C%2032", bodies[0]);
-            Assert.StartsWith("multipart/form-data; boundary=", types[1]);
-            Assert.Contains("name=\"failure_reason\"\r\n\r\n-6 , 32\r\n", bodies[1]);
-            Assert.Contains("name=\"file\"; filename=\"Installer.log\"\r\nContent-Type: text/plain\r\n\r\nline one\nline {two}\n", bodies[1]);
+            });
+            string[] post = requests[0].Split(new[] { '\n' }, 3);
+            string[] upload = requests[1].Split(new[] { '\n' }, 3);
+            Assert.Equal("application/x-www-form-urlencoded", post[1]);
+            Assert.Equal("install_status=FAILED&failure_reason=-6%20%2C%2032", post[2]);
+            Assert.StartsWith("multipart/form-data; boundary=", upload[1]);
+            Assert.Contains("name=\"failure_reason\"\r\n\r\n-6 , 32\r\n", upload[2]);
+            Assert.Contains("name=\"file\"; filename=\"Installer.log\"\r\nContent-Type: text/plain\r\n\r\nline one\nline {two}\n", upload[2]);
         }
     }
 }

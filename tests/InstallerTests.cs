@@ -11,6 +11,7 @@ using BrilaLix.hyperDroid.Installer;
 using BrilaLix.hyperDroid.InstallerUtils;
 using Microsoft.Win32;
 using Xunit;
+using static BrilaLix.Tests.TestHelpers;
 using InstallerUtils = global::BrilaLix.hyperDroid.InstallerUtils.InstallerUtils;
 
 namespace BrilaLix.Tests
@@ -57,12 +58,6 @@ namespace BrilaLix.Tests
             }
             Registry.ClassesRoot.DeleteSubKeyTree("Brilalix.Apk", false);
             Registry.CurrentUser.DeleteSubKeyTree(Strings.RegBasePath, false);
-        }
-
-        static void Write(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
         }
 
         InstallerProperties Props()

@@ -2,16 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using System.Xml;
 using BrilaLix.hyperDroid.Common;
 using BrilaLix.hyperDroid.InstallerUtils;
 using CodeTitans.JSon;
 using Microsoft.Win32;
 using Xunit;
+using static BrilaLix.Tests.TestHelpers;
 using InstallerUtils = global::BrilaLix.hyperDroid.InstallerUtils.InstallerUtils;
 
 namespace BrilaLix.Tests
@@ -67,12 +64,6 @@ namespace BrilaLix.Tests
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
             }
             Registry.ClassesRoot.DeleteSubKeyTree("Brilalix.Apk", false);
-        }
-
-        static void Write(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
         }
 
         static string App(string name, string system)
@@ -282,47 +273,18 @@ namespace BrilaLix.Tests
         [Fact]
         public void InstallEventAndFailureReportReachTheCloud()
         {
-            int port;
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var requests = new List<string>();
-            using (HttpListener listener = new HttpListener())
+            string log = Path.Combine(root, "Installer.log");
+            Write(log, "copying files failed");
+            List<string> requests = TestHelpers.CaptureRequests(2, baseUrl =>
             {
-                listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
-                listener.Start();
-                Thread server = new Thread(() =>
-                {
-                    try
-                    {
-                        for (int i = 0; i < 2; i++)
-                        {
-                            HttpListenerContext ctx = listener.GetContext();
-                            using (StreamReader reader = new StreamReader(ctx.Request.InputStream))
-                            {
-                                requests.Add(ctx.Request.Url.AbsolutePath + "\n" + ctx.Request.ContentType + "\n" + reader.ReadToEnd());
-                            }
-                            ctx.Response.Close(Encoding.UTF8.GetBytes("{}"), false);
-                        }
-                    }
-                    catch (Exception)
-                    {
-                        // the listener was closed before both requests came
-                    }
-                });
-                server.Start();
-                Oem.Instance.CloudBaseUrl = string.Format("http://127.0.0.1:{0}", port);
-                string log = Path.Combine(root, "Installer.log");
-                Write(log, "copying files failed");
-
+                Oem.Instance.CloudBaseUrl = baseUrl;
                 var props = new InstallerProperties { InstallerExeName = "Setup-Campaign", LogFilePath = log };
                 InstallationalStats.SendInstallEvent(InstallType.TI_INSTALL.ToString(), InstallStatus.COMPLETED.ToString(), props);
                 props.IsUpgradeScenario = true;
                 props.PreInstallCheckResults = 8;
                 InstallationalStats.ReportFailure(-4, props);
-                Assert.True(server.Join(10000));
-            }
+            });
+            Assert.Equal(2, requests.Count);
 
             string[] install = requests[0].Split('\n');
             Assert.Equal("/stats/installstats", install[0]);
