@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using BrilaLix.hyperDroid.Common;
@@ -26,6 +27,10 @@ namespace BrilaLix.Tests
         // BaseDirectory has no trailing separator)
         static readonly string SetupDir = Path.GetDirectoryName(Base);
         const string NdpPath = @"SOFTWARE\Microsoft\NET Framework Setup\NDP";
+        const string UninstallEntryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix";
+        static readonly string[] ServiceNames = { Strings.BstHypervisorDrvName, Strings.GetHDAndroidServiceName(Strings.VMName), Strings.BstLogRotatorServiceName };
+        static readonly string[] ShortcutPaths = { Path.Combine(InstallerUtils.GetFolderPath(0x0019), Oem.Instance.DesktopShortcutFileName),
+            Path.Combine(InstallerUtils.GetFolderPath(0x0016), "Programs", Oem.Instance.DesktopShortcutFileName) };
         readonly string root = Path.Combine(Base, "InstallerTestRoot");
         readonly string cloudUrl = Oem.Instance.CloudBaseUrl;
         readonly List<string> stages = new List<string>();
@@ -52,9 +57,13 @@ namespace BrilaLix.Tests
                     Directory.Delete(dir, true);
                 }
             }
-            foreach (string key in new[] { Strings.RegBasePath, @"Software\BrilaLixBackup", @"Software\BrilaLixGuid" })
+            foreach (string key in new[] { Strings.RegBasePath, @"Software\BrilaLixBackup", @"Software\BrilaLixGuid", @"SYSTEM\CurrentControlSet\Services", NdpPath, UninstallEntryPath })
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            }
+            foreach (string link in ShortcutPaths)
+            {
+                File.Delete(link);
             }
             Registry.ClassesRoot.DeleteSubKeyTree("Brilalix.Apk", false);
             Registry.CurrentUser.DeleteSubKeyTree(Strings.RegBasePath, false);
@@ -86,20 +95,36 @@ namespace BrilaLix.Tests
             }
         }
 
+        static bool IsServiceRegistered(string name)
+        {
+            return ServiceController.GetServices().Concat(ServiceController.GetDevices()).Any(s => s.ServiceName.Equals(name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // the product's files in a setup's ProgramFiles and ProgramData
+        static void LayPayload(string setup, bool withLogRotator)
+        {
+            Write(Path.Combine(setup, @"ProgramFiles/HD-Agent.exe"), "agent");
+            Write(Path.Combine(setup, @"ProgramFiles/HD-Service.exe"), "service");
+            if (withLogRotator)
+            {
+                Write(Path.Combine(setup, @"ProgramFiles/HD-LogRotatorService.exe"), "log rotator");
+            }
+            Write(Path.Combine(setup, @"ProgramFiles/amd64/HD-Hypervisor-amd64.sys"), "driver");
+            Write(Path.Combine(setup, @"ProgramData/Android/Root.vdi"), "root");
+        }
+
         [Fact]
-        public void DeploymentUpToTheServicesThenFreshInstallRollBack()
+        public void DeploymentStopsAtAServiceThatCannotStartThenFreshInstallRollBack()
         {
             string setupFiles = Path.Combine(SetupDir, "ProgramFiles");
-            Write(Path.Combine(setupFiles, "HD-Agent.exe"), "agent");
-            Write(Path.Combine(setupFiles, @"amd64/HD-Hypervisor-amd64.sys"), "driver");
+            LayPayload(SetupDir, false);
             Write(Path.Combine(setupFiles, @"x86/HD-Hypervisor-x86.sys"), "x86 driver");
-            Write(Path.Combine(SetupDir, @"ProgramData/Android/Root.vdi"), "root");
             Directory.CreateDirectory(root);
             InstallerProperties props = Props();
             BackgroundWorker bw = Worker();
 
-            // Mono has no service control manager: the services step cannot pass here.
-            Record.Exception(() => new DeployProduct(bw, props).StartDeployment());
+            // the log rotator's service is created, but its binary is missing: it does not start
+            Assert.Equal(-11, new DeployProduct(bw, props).StartDeployment());
 
             Assert.Equal(new[] { "COPY_BRILALIX_FILES_FOLDERS", "CREATE_BRILALIX_REGISTRY", "CREATE_BRILALIX_SERVICES" }, stages);
             Assert.Equal(percentages.OrderBy(p => p), percentages);
@@ -126,11 +151,13 @@ namespace BrilaLix.Tests
             {
                 Assert.Contains("HD-ApkHandler.exe", (string)key.GetValue(""));
             }
+            Assert.All(ServiceNames, name => Assert.True(IsServiceRegistered(name)));
 
             stages.Clear();
             Assert.True(new RollBack(bw, props).RollBackFreshInstall());
 
             Assert.Equal(new[] { "CREATE_BRILALIX_REGISTRY", "ROLLBACK_DELETE_FILES_FOLDERS" }, stages);
+            Assert.DoesNotContain(ServiceNames, IsServiceRegistered);
             Assert.Null(Registry.LocalMachine.OpenSubKey(Strings.RegBasePath));
             Assert.False(Directory.Exists(props.InstallDir));
             Assert.False(Directory.Exists(props.DataDir));
@@ -282,11 +309,11 @@ namespace BrilaLix.Tests
             }
         }
 
-        string LaySetup(bool showUi)
+        string LaySetup(bool showUi, string cloudUrl = "http://127.0.0.1:9")
         {
             string setup = Path.Combine(root, "setup");
             Directory.CreateDirectory(Path.Combine(setup, "Locale"));
-            foreach (string file in Directory.GetFiles(Base).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll") || f.EndsWith(".so")))
+            foreach (string file in Directory.GetFiles(Base).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll") || f.EndsWith(".so") || Path.GetFileName(f) == "sc"))
             {
                 File.Copy(file, Path.Combine(setup, Path.GetFileName(file)), true);
             }
@@ -294,14 +321,20 @@ namespace BrilaLix.Tests
             {
                 File.Copy(file, Path.Combine(setup, "Locale", Path.GetFileName(file)), true);
             }
-            File.WriteAllText(Path.Combine(setup, "Oem.cfg"), "CloudBaseUrl=http://127.0.0.1:9\nIsShowUIDuringInstallationUninstallation=" + showUi + "\n");
+            File.WriteAllText(Path.Combine(setup, "Oem.cfg"), "CloudBaseUrl=" + cloudUrl + "\nIsShowUIDuringInstallationUninstallation=" + showUi + "\n");
             return setup;
         }
 
-        Process StartInstaller(string setup, string temp)
+        // run from the setup folder, as the README starts it
+        Process StartInstaller(string setup, string temp, string options = "")
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(setup, "Installer.exe") + "\" \"" + root + "\" \"" + root + "\"");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(NdpPath + @"\v4\Full"))
+            {
+                key.SetValue("Install", 1, RegistryValueKind.DWord);
+            }
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(setup, "Installer.exe") + "\" " + options + " \"" + root + "\" \"" + root + "\"");
             info.UseShellExecute = false;
+            info.WorkingDirectory = setup;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["TEMP"] = temp;
             // the instance lock lives in Path.GetTempPath(): shared by this test's instances only
@@ -323,31 +356,50 @@ namespace BrilaLix.Tests
         }
 
         [Fact]
-        public void InstallerExeRollsBackAFreshInstallThatFailsAtTheServices()
+        public void InstallerExeInstallsTheProductAndStartsItsServices()
+        {
+            string temp = Path.Combine(root, "temp");
+            List<string> requests = CaptureRequests(3, url =>
+            {
+                string setup = LaySetup(false, url);
+                LayPayload(setup, true);
+                Assert.Equal(0, ExitCode(StartInstaller(setup, temp)));
+            });
+
+            Assert.All(ServiceNames, name => Assert.Equal(ServiceControllerStatus.Running, new ServiceController(name).Status));
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath))
+            {
+                Assert.Equal("2.5.61.6287", key.GetValue("Version"));
+            }
+            Assert.NotNull(Registry.LocalMachine.OpenSubKey(UninstallEntryPath));
+            Assert.True(File.Exists(ShortcutPaths[0]));
+            Assert.Equal("driver", File.ReadAllText(Path.Combine(root, @"ProgramFiles/HD-Hypervisor-amd64.sys")));
+            Assert.Contains(requests, r => r.Contains("install_status=STARTED"));
+            Assert.Contains(requests, r => r.Contains("install_status=COMPLETED"));
+            Assert.Contains("Installation completed successfully", File.ReadAllText(Path.Combine(temp, "BrilaLix-Installer.log")));
+        }
+
+        [Fact]
+        public void InstallerExeRecoverModeKeepsTheUserDataAndCreatesTheServicesAgain()
         {
             string setup = LaySetup(false);
-            Write(Path.Combine(setup, @"ProgramFiles/HD-Agent.exe"), "agent");
-            Write(Path.Combine(setup, @"ProgramData/Android/Root.vdi"), "root");
-            string temp = Path.Combine(root, "temp");
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(NdpPath + @"\v4\Full"))
-            {
-                key.SetValue("Install", 1, RegistryValueKind.DWord);
-            }
-            try
-            {
-                Assert.Equal((int)ErrorCodes.UnhandledException & 0xFF, ExitCode(StartInstaller(setup, temp)));
-            }
-            finally
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(NdpPath, false);
-            }
+            LayPayload(setup, true);
+            Assert.Equal(0, ExitCode(StartInstaller(setup, Path.Combine(root, "temp1"))));
+            Write(Path.Combine(root, @"ProgramData/Android/Data.vdi"), "data");
+            Write(Path.Combine(root, @"ProgramData/Android/SDCard.vdi"), "sdcard");
+            LayPayload(setup, true);
+            string temp = Path.Combine(root, "temp2");
 
+            Assert.Equal(0, ExitCode(StartInstaller(setup, temp, "/r")));
+
+            Assert.Equal("data", File.ReadAllText(Path.Combine(root, @"ProgramData/Android/Data.vdi")));
+            Assert.Equal("sdcard", File.ReadAllText(Path.Combine(root, @"ProgramData/Android/SDCard.vdi")));
             string log = File.ReadAllText(Path.Combine(temp, "BrilaLix-Installer.log"));
-            Assert.Contains("PreInstall checks returned", log);
-            Assert.Contains("Successfully Created Symlink", log);
-            Assert.Contains("Rollback returned True", log);
-            Assert.False(Directory.Exists(Path.Combine(root, "ProgramFiles")));
-            Assert.False(Directory.Exists(Path.Combine(root, "ProgramData")));
+            foreach (string name in ServiceNames)
+            {
+                Assert.InRange(log.IndexOf("RunCmd: sc delete " + name), 0, log.IndexOf("RunCmd: sc create " + name));
+                Assert.Equal(ServiceControllerStatus.Running, new ServiceController(name).Status);
+            }
         }
 
         [Fact]
