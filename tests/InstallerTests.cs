@@ -247,7 +247,7 @@ namespace BrilaLix.Tests
                     key.SetValue("SP", 1, RegistryValueKind.DWord);
                 }
                 int result = new PreInstallChecks(props).PerformPreInstallChecks(ref reason);
-                Assert.Equal(0, result & (3 << 8));
+                Assert.Equal(0, result & (3 << 7));
                 Assert.Equal(1 << 5, result & (1 << 5));
                 Assert.Equal(0, result & (1 << 6));
                 Assert.Equal(-1, props.GlMode);
@@ -259,9 +259,9 @@ namespace BrilaLix.Tests
                 // neither 4 nor 3.5: 3.5 asked for when the OEM needs it, else 2.0 SP2
                 Registry.LocalMachine.DeleteSubKeyTree(NdpPath + @"\v3.5");
                 Oem.Instance.IsDotnet3Point5Required = true;
-                Assert.Equal(1 << 9, new PreInstallChecks(props).PerformPreInstallChecks(ref reason) & (3 << 8));
+                Assert.Equal(1 << 8, new PreInstallChecks(props).PerformPreInstallChecks(ref reason) & (3 << 7));
                 Oem.Instance.IsDotnet3Point5Required = false;
-                Assert.Equal(1 << 8, new PreInstallChecks(props).PerformPreInstallChecks(ref reason) & (3 << 8));
+                Assert.Equal(1 << 7, new PreInstallChecks(props).PerformPreInstallChecks(ref reason) & (3 << 7));
 
                 // no NDP key at all: the check reads it without a null check
                 Registry.LocalMachine.DeleteSubKeyTree(NdpPath);

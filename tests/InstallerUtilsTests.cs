@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml;
 using BrilaLix.hyperDroid.Common;
 using BrilaLix.hyperDroid.InstallerUtils;
@@ -109,6 +110,14 @@ namespace BrilaLix.Tests
             Assert.False(File.Exists(Path.Combine(tempDir, Strings.TmpVdiData)));
             Assert.False(File.Exists(Path.Combine(tempDir, Strings.TmpVdiSDCard)));
 
+            // flat images and no block device tool to convert them: the user is asked whether to go on
+            Write(Path.Combine(vmDir, "Data.fs"), "flat");
+            Write(Path.Combine(vmDir, "SDCard.fs"), "flat");
+            AnswerMessageBox(DialogResult.Yes);
+            Assert.True(new BSData().PreserveAndroidUserData(dataDir));
+            File.Delete(Path.Combine(vmDir, "Data.fs"));
+            File.Delete(Path.Combine(vmDir, "SDCard.fs"));
+
             // half a pair is no backup: nothing is restored
             File.Delete(Path.Combine(vmDir, "Data.vdi"));
             Write(Path.Combine(tempDir, Strings.TmpVdiData), "half");
@@ -120,7 +129,7 @@ namespace BrilaLix.Tests
         public void GadgetDataKeptInTempIsMergedIntoTheShippedApps()
         {
             string userData = Path.Combine(dataDir, "UserData");
-            Write(Path.Combine(userData, @"Gadget/apps.json"), "[" + App("shippedold", "1") + "," + App("mygame", "0") + "]");
+            Write(Path.Combine(userData, @"Gadget/apps.json"), "[" + App("mygame", "0") + "," + App("shippedold", "1") + "," + App("mytool", "0") + "]");
             Write(Path.Combine(userData, @"Gadget/mygame.png"), "icon");
             Write(Path.Combine(userData, @"appSync/sync.db"), "sync");
             Write(Path.Combine(userData, @"Library/lib.txt"), "lib");
@@ -137,13 +146,22 @@ namespace BrilaLix.Tests
             Assert.True(new BSData().RestoreGadgetUserData(dataDir));
 
             IJSonObject apps = ReadJson(Path.Combine(userData, @"Gadget/apps.json"));
-            Assert.Equal(new[] { "shippednew", "mygame" }, Field(apps, "name"));
+            Assert.Equal(new[] { "shippednew", "mygame", "mytool" }, Field(apps, "name"));
             Assert.Equal("icon", File.ReadAllText(Path.Combine(userData, @"Gadget/mygame.png")));
             Assert.Equal("sync", File.ReadAllText(Path.Combine(userData, @"appSync/sync.db")));
             Assert.Equal("lib", File.ReadAllText(Path.Combine(userData, @"Library/lib.txt")));
             Assert.Equal("photo", File.ReadAllText(Path.Combine(userData, @"SharedFolder/photo.jpg")));
             Assert.Equal("keys", File.ReadAllText(Path.Combine(userData, @"InputMapper/UserFiles/keys.cfg")));
             Assert.Empty(Directory.GetFileSystemEntries(Temp, "BST_*_backup"));
+
+            // a backup file in use is not copied: its backup stays for another try
+            string backup = Path.Combine(Temp, "BST_Library_backup");
+            Write(Path.Combine(backup, "lib.txt"), "lib2");
+            using (new FileStream(Path.Combine(backup, "lib.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.False(BSData.CopyDir(backup, Path.Combine(userData, "Library"), true));
+            }
+            Assert.Equal("lib2", File.ReadAllText(Path.Combine(backup, "lib.txt")));
         }
 
         [Fact]
@@ -275,7 +293,8 @@ namespace BrilaLix.Tests
         {
             string log = Path.Combine(root, "Installer.log");
             Write(log, "copying files failed");
-            List<string> requests = TestHelpers.CaptureRequests(2, baseUrl =>
+            Write(InstallerUtils.GetInstallerLogPath(), "no properties yet");
+            List<string> requests = TestHelpers.CaptureRequests(3, baseUrl =>
             {
                 Oem.Instance.CloudBaseUrl = baseUrl;
                 var props = new InstallerProperties { InstallerExeName = "Setup-Campaign", LogFilePath = log };
@@ -283,8 +302,9 @@ namespace BrilaLix.Tests
                 props.IsUpgradeScenario = true;
                 props.PreInstallCheckResults = 8;
                 InstallationalStats.ReportFailure(-4, props);
+                InstallationalStats.ReportFailure(-5, null);
             });
-            Assert.Equal(2, requests.Count);
+            Assert.Equal(3, requests.Count);
 
             string[] install = requests[0].Split('\n');
             Assert.Equal("/stats/installstats", install[0]);
@@ -302,6 +322,8 @@ namespace BrilaLix.Tests
             Assert.Contains("name=\"install_type\"\r\n\r\nupgrade\r\n", failure[2]);
             Assert.Contains("name=\"failure_reason\"\r\n\r\n-4 , 8\r\n", failure[2]);
             Assert.Contains("filename=\"Installer.log\"\r\nContent-Type: text/plain\r\n\r\ncopying files failed", failure[2]);
+            Assert.Contains("name=\"failure_reason\"\r\n\r\n-5\r\n", requests[2]);
+            Assert.Contains("\r\n\r\nno properties yet", requests[2]);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace BrilaLix.Tests
 {
@@ -14,6 +15,20 @@ namespace BrilaLix.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
+        }
+
+        // Answers the next message box that this process shows.
+        public static void AnswerMessageBox(DialogResult answer)
+        {
+            new Thread(() =>
+            {
+                while (Application.OpenForms.Count == 0)
+                {
+                    Thread.Sleep(100);
+                }
+                Form box = Application.OpenForms[0];
+                box.Invoke((Action)(() => box.DialogResult = answer));
+            }) { IsBackground = true }.Start();
         }
 
         // Runs send against an HttpListener on a free 127.0.0.1 port (its base URL, no trailing slash), which

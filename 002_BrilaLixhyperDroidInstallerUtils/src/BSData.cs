@@ -75,10 +75,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 string dataSparseLargeFileTemp = Path.Combine(tempPath, "Data.sparsefs");
                 string sdCardSparseLargeFileTemp = Path.Combine(tempPath, "SDCard.sparsefs");
                 // Both calls go through ConvertFlatToSparse, which swallows tool errors. If no
-                // sparse output was produced, the Directory.Move below throws, and nothing in this
-                // method catches it.
+                // sparse output was produced, the backup failed and the user is asked.
                 ConvertFlatToSparse(dataSparseFile, dataSparseLargeFileTemp);
                 ConvertFlatToSparse(sdCardSparseFile, sdCardSparseLargeFileTemp);
+                if (!Directory.Exists(dataSparseLargeFileTemp) || !Directory.Exists(sdCardSparseLargeFileTemp))
+                {
+                    return PreserveAndroidUserDataFailed();
+                }
 
                 if (Directory.Exists(dataSparseTempPath))
                 {
@@ -499,8 +502,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
        /// <summary>
        /// Log names without "_" get the upgrade version added, and names with "_" are kept. For
-       /// example, "Agent.log" becomes "Agent_&lt;ver&gt;.log", "Agent.log.1" also becomes
-       /// "Agent_&lt;ver&gt;.log", "x.log" becomes "x.log_&lt;ver&gt;.log" because ".log" is at
+       /// example, "Agent.log" becomes "Agent_&lt;ver&gt;.log", "Agent.log.1" becomes
+       /// "Agent_&lt;ver&gt;.log.1", "x.log" becomes "x.log_&lt;ver&gt;.log" because ".log" is at
        /// index 1, and "readme" becomes "readme_&lt;ver&gt;.log". A missing Logs folder or an
        /// existing target file throws, which stops the loop and returns false.
        /// </summary>
@@ -521,7 +524,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                    {
                        if (name.IndexOf(".log") > 1)
                        {
-                           destFileName = name.Substring(0, name.IndexOf(".log")) + "_" + installerProperties.UpgradeVer + ".log";
+                           destFileName = name.Substring(0, name.IndexOf(".log")) + "_" + installerProperties.UpgradeVer + ".log" + name.Substring(name.IndexOf(".log") + 4);
                        }
                        else
                        {
@@ -842,8 +845,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
        /// <summary>
        /// The old destination is renamed to "&lt;destDir&gt;_temp" first, and the finally block
-       /// always deletes that folder. If moving sourceDir fails, the old contents are deleted
-       /// anyway and the exception still propagates. An existing "&lt;destDir&gt;_temp" makes the
+       /// always deletes that folder. If moving sourceDir fails, the old contents are put back
+       /// and the exception still propagates. An existing "&lt;destDir&gt;_temp" makes the
        /// first Directory.Move throw an IOException, which is not caught here.
        /// </summary>
        static void MoveDir(string sourceDir, string destDir)
@@ -863,6 +866,14 @@ namespace BrilaLix.hyperDroid.InstallerUtils
            try
            {
                Directory.Move(sourceDir,destDir);
+           }
+           catch
+           {
+               if (Directory.Exists(tempDir))
+               {
+                   Directory.Move(tempDir, destDir);
+               }
+               throw;
            }
            finally
            {
@@ -967,8 +978,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                }
            }
 
-           // The source is deleted even when some copies failed. A failed delete is only logged.
-           if (deleteAfterCopy)
+           // The source is deleted only when every copy succeeded. A failed delete is only logged.
+           if (deleteAfterCopy && procced)
            {
                Logger.Info("Deleting folder: " + srcDir);
                try

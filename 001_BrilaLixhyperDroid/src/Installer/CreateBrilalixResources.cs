@@ -25,7 +25,7 @@ namespace BrilaLix.hyperDroid.Installer
                 bool created = InstallerUtils.CreateShorcut(launcherPath, fullpath, iconPath);
                 if (created)
                 {
-                    InstallerUtils.CreateStartMenuShortcut(fullpath);
+                    InstallerUtils.CreateStartMenuShortcut(shortcutFileName);
                 }
             }
             catch(Exception ex)

@@ -86,7 +86,7 @@ namespace BrilaLix.hyperDroid.Installer
             int err = SetupHDPlusDriverFiles();
             if (err != 0)
             {
-                Logger.Info("SetupHDPlusDriverFiles failed, returning with error code", err);
+                Logger.Info("SetupHDPlusDriverFiles failed, returning with error code {0}", err);
                 return err;
             }
 
@@ -95,7 +95,7 @@ namespace BrilaLix.hyperDroid.Installer
             if (ret != 0)
             {
                 // Failed to install a service, stop the installation.
-                Logger.Info("Install Service method failed, returning with error code", ret);
+                Logger.Info("Install Service method failed, returning with error code {0}", ret);
                 return ret;
             }
 
@@ -261,12 +261,13 @@ namespace BrilaLix.hyperDroid.Installer
             try
             {
                 Logger.Info("QuitQtherBrilalixInstance Start");
-                Logger.Info("exe is copied to path", path);
+                Logger.Info("exe is copied to path {0}", path);
                 string filename = Path.Combine(path, "HD-QuitMultiInstance.exe");
                 var process = new Process();
                 process.StartInfo.FileName = filename;
                 process.Start();
                 process.WaitForExit();
+                process.Close();
                 Logger.Info("QuitQtherBrilalixInstance end");
             }
             catch(Exception ex)

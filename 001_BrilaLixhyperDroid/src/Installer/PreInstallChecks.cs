@@ -380,12 +380,12 @@ namespace BrilaLix.hyperDroid.Installer
                     if (checkDotNet3Point5)
                     {
                         reason = reason + Locale.Strings.GetLocalizedString(PreInstallCheckCode.DOTNET35_FULLREQUIRED.ToString()) + "\n";
-                        PreInstallChecks.SetBit(ref compatibiltyValue, (int)PreInstallCheckCode.DOTNET35_FULLREQUIRED);
+                        PreInstallChecks.SetBit(ref compatibiltyValue, (int)PreInstallCheckCode.DOTNET35_FULLREQUIRED - 1);
                     } 
                     else if (false == CheckForDotNetSp2(ndpKey))
                     {
                         reason = reason + Locale.Strings.GetLocalizedString(PreInstallCheckCode.DOTNET2_SP2REQUIRED.ToString()) + "\n";
-                        PreInstallChecks.SetBit(ref compatibiltyValue, (int)PreInstallCheckCode.DOTNET2_SP2REQUIRED);
+                        PreInstallChecks.SetBit(ref compatibiltyValue, (int)PreInstallCheckCode.DOTNET2_SP2REQUIRED - 1);
                     }
                 }
             }
@@ -404,6 +404,7 @@ namespace BrilaLix.hyperDroid.Installer
 
             int installed = (int)dotnet20Key.GetValue("Install");
             int sp = (int)dotnet20Key.GetValue("SP");
+            dotnet20Key.Close();
             if (installed != 1 || sp != 2)
             {
                 Logger.Error("Machine does not have dot net sp2 installed");
@@ -427,6 +428,7 @@ namespace BrilaLix.hyperDroid.Installer
 
             int installed = (int)dotnet35Key.GetValue("Install", 0);
             int sp = (int)dotnet35Key.GetValue("SP", 0);
+            dotnet35Key.Close();
             if (installed != 1 || sp == 0)
             {
                 Logger.Error("Machine does not have dot net 3.5 installed or dot net 3.5 sp greater than 0");
@@ -449,6 +451,7 @@ namespace BrilaLix.hyperDroid.Installer
             }
 
             int installed = (int)dotnet40Key.GetValue("Install");
+            dotnet40Key.Close();
             if (installed != 1)
             {
                 Logger.Error("Machine does not have dot net 4 full installed");

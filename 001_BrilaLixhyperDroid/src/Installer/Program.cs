@@ -189,6 +189,7 @@ namespace BrilaLix.hyperDroid.Installer
             }
 
 		    var installedVersion = (string) regKey.GetValue("Version", "");
+		    regKey.Close();
 			if (!string.IsNullOrEmpty(installedVersion))
 			{
                 var installedMajMin = installedVersion.Substring(0, installedVersion.LastIndexOf('.')) + ".0";
@@ -216,6 +217,7 @@ namespace BrilaLix.hyperDroid.Installer
             if (regKey != null)
             {
                 RegistrySecurity rs = regKey.GetAccessControl();
+                regKey.Close();
                 foreach (RegistryAccessRule regAccessRule in rs.GetAccessRules(true, true, typeof(NTAccount)))
                 {
                     var userName = regAccessRule.IdentityReference.ToString();
@@ -276,6 +278,7 @@ namespace BrilaLix.hyperDroid.Installer
                 }
 
                 string installedVersion = (string)regKey.GetValue("Version", "");
+                regKey.Close();
                 if (!string.IsNullOrEmpty(installedVersion))
                 {
                     var installedMajMin = installedVersion.Substring(0, installedVersion.LastIndexOf('.')) + ".0";

@@ -43,8 +43,11 @@ namespace BrilaLix.hyperDroid.Installer
                 Logger.Info("checking for marked for deletion flag in service {0}", serviceName);
                 string deletePath = @"system\CurrentControlSet\services";
                 string servicePath = Path.Combine(deletePath, serviceName);
-                RegistryKey sKey = Registry.LocalMachine.OpenSubKey(servicePath);
-                int deleteFlag = (int)sKey.GetValue("DeleteFlag");
+                int deleteFlag;
+                using (RegistryKey sKey = Registry.LocalMachine.OpenSubKey(servicePath))
+                {
+                    deleteFlag = (int)sKey.GetValue("DeleteFlag");
+                }
                 if (deleteFlag == 1)
                 {
                     Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);

@@ -200,7 +200,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
             // Replace @@USER_DEFINED_DIR@@ with the data directory path.
             string confInTextProcessed = confInText;
-            confInTextProcessed = confInTextProcessed.Replace("@@USER_DEFINED_DIR@@", (dataDir + "\\"));
+            confInTextProcessed = confInTextProcessed.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
 
             // Save BstkGlobal.xml.
             try
@@ -336,7 +336,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                                         @"   depend= ""{5}""" ,
                                         guestPlusServiceName, exeFile, guestPlusServiceName, vmName, displayName, driverName, load);
 
-                InstallerUtils.RunCmd(cmdFile, cmdArgs);
+                if (InstallerUtils.RunCmd(cmdFile, cmdArgs).ExitCode != 0)
+                    return false;
 
                 cmdArgs = String.Format(@"sdshow {0}", guestPlusServiceName);
                 InstallerUtils.CmdRes res = InstallerUtils.RunCmd(cmdFile, cmdArgs);
@@ -462,8 +463,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                                         @"   DisplayName= ""{2}""",
                                         name, exec, disp);
 
-                InstallerUtils.RunCmd(cmdFile, cmdArgs);
-                return true;
+                return InstallerUtils.RunCmd(cmdFile, cmdArgs).ExitCode == 0;
             }
             catch (Exception ex)
             {
@@ -504,7 +504,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                                         @"   depend= ""{5}""",
                                         guestServiceName, exeFile, guestServiceName, vmName, displayName, driverName, load);
 
-                InstallerUtils.RunCmd(cmdFile, cmdArgs);
+                if (InstallerUtils.RunCmd(cmdFile, cmdArgs).ExitCode != 0)
+                    return false;
 
                 cmdArgs = String.Format(@"sdshow {0}", guestServiceName);
                 InstallerUtils.CmdRes res = InstallerUtils.RunCmd(cmdFile, cmdArgs);
@@ -578,9 +579,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                                         @"   DisplayName= ""{2}""",
                                         name, path, disp);
 
-                InstallerUtils.RunCmd(cmdFile, cmdArgs);
-
-                return true;
+                return InstallerUtils.RunCmd(cmdFile, cmdArgs).ExitCode == 0;
             }
             catch (Exception ex)
             {
@@ -650,7 +649,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             ServiceController sc = new ServiceController(serviceName);
             if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
             {
-                sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 Logger.Info("Service {0} already stopped", serviceName);
                 Logger.Info("StopService end");
                 return;
@@ -661,7 +660,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 {
                     Logger.Info("Service is running , stoping the service {0} now", serviceName);
                     sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     Logger.Info("Service stopped successfully");
                     Logger.Info("StopService end");
                 }
@@ -719,8 +718,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
                 String fullRegPath = Path.Combine(guestServiceRegPath, serviceName);
 
-                RegistryKey rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(fullRegPath);
-                object value = rkey.GetValue("DeleteFlag");
+                object value;
+                using (RegistryKey rkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(fullRegPath))
+                {
+                    value = rkey.GetValue("DeleteFlag");
+                }
                 int intvalue = (int)value;
                 if (intvalue == 1)
                 {

@@ -122,7 +122,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             string response;
             try
             {
-                response = HTTP.Client.HTTPGaeFileUploader(Utils.GetInstallStatsUrl(), p, null, installerProperties.LogFilePath, "text/plain", false);
+                response = HTTP.Client.HTTPGaeFileUploader(Utils.GetInstallStatsUrl(), p, null, installerProperties != null ? installerProperties.LogFilePath : InstallerUtils.GetInstallerLogPath(), "text/plain", false);
                 Logger.Info("HTTPGaeFileUploader response: " + response);
             }
             catch (Exception ex)

@@ -199,7 +199,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
         public string TimeZone
         {
-            get { return System.TimeZone.CurrentTimeZone.DaylightName; }
+            get
+            {
+                System.TimeZone zone = System.TimeZone.CurrentTimeZone;
+                return zone.IsDaylightSavingTime(DateTime.Now) ? zone.DaylightName : zone.StandardName;
+            }
         }
 
         public string Locale

@@ -59,6 +59,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         public class CmdRes
         {
             public string StdOut;
+            public int ExitCode;
         }
         #endregion
 
@@ -109,6 +110,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 CmdRes res = new CmdRes();
                 res.StdOut = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
+                res.ExitCode = proc.ExitCode;
                 Logger.Info("{0} exited with {1}", file, proc.ExitCode);
                 return res;
             }

@@ -149,9 +149,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			{
 				mergedJson[j] = originalJson[j];
 			}
-			for (int i = backupJson.Length - count; i < backupJson.Length; i++,j++)
+			for (int i = 0; i < backupJson.Length; i++)
 			{
-				mergedJson[j] = backupJson[i];
+				if (backupJson[i].system == "0")
+				    mergedJson[j++] = backupJson[i];
 			}
 			JSonWriter writer = new JSonWriter();
 			WriteJson(mergedJson,writer);

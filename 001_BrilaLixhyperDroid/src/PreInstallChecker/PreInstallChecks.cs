@@ -89,7 +89,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
                 }
                 else
                 {
-                    File.Create(fileFullPath);
+                    File.Create(fileFullPath).Close();
                 }
             }
             catch (UnauthorizedAccessException uex)
@@ -97,7 +97,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
                 Logger.Error("failed in creating a file, dont have access rights , ex: {0}", uex.ToString());
                 Console.WriteLine(uex.ToString());
                 reason += Strings.GetLocalizedString(PreInstallCheckCode.TEMP_FOLDER_PERMISSION.ToString()) + "\n" + tempDir + "\n";
-                SetBit(ref compatibiltyValue, 9);
+                SetBit(ref compatibiltyValue, 10);
             }
         }
 
@@ -442,6 +442,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
 
             int install = (int)key.GetValue("Install", 0);
             string version = (string)key.GetValue("Version");
+            key.Close();
             Version version_obj = new Version(version);
             if (install != 1 || version_obj.Major < 4 || version_obj.Minor < 5)
             {
@@ -464,6 +465,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
 
             int install = (int)key.GetValue("Install", 0);
             int sp = (int)key.GetValue("SP", 0);
+            key.Close();
             if (install != 1 || sp == 0)
             {
                 Logger.Error("Machine does not have dot net 3.5 installed or dot net 3.5 sp greater than 0");
@@ -486,6 +488,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
             }
 
             int install = (int)key.GetValue("Install");
+            key.Close();
             if (install != 1)
             {
                 Logger.Error("Machine does not have dot net 4 full installed");
