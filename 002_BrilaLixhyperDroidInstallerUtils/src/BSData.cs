@@ -670,7 +670,6 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                string[] backupFiles = Directory.GetFiles(backupDataDir);
                foreach (string backupFile in backupFiles)
                {
-                   string backupFilePath = backupFile;
                    string backupFilename = Path.GetFileName(backupFile);
                    // This is a case-sensitive suffix match without a dot, so "PNG" files are
                    // skipped and any name ending in "png" is copied. Existing files are
@@ -680,8 +679,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                        continue;
                    }
                    string backupFilePathDest =  Path.Combine(dataDir, backupFilename);
-                   Logger.Info("Copying {0} to {1}", backupFilePath, backupFilePathDest);
-                   File.Copy(backupFilePath, backupFilePathDest, true);
+                   Logger.Info("Copying {0} to {1}", backupFile, backupFilePathDest);
+                   File.Copy(backupFile, backupFilePathDest, true);
                }
 
                GmJsonUtils.MergeGameManagerAndAppPlayerJson(dataDir);
@@ -784,9 +783,9 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                // Root and Prebundled are restored only when neither new file exists. If just one
                // of them exists, nothing is done here. The vdi pair is preferred over the .fs
                // pair, and having neither pair returns false.
-               if ((!(File.Exists(rootFileNewFormat)) && !(File.Exists(prebundledFileNewFormat))))
+               if (!File.Exists(rootFileNewFormat) && !File.Exists(prebundledFileNewFormat))
                {
-                   if ((File.Exists(rootVdiFileOldFormat)) && (File.Exists(prebundledVdiFileOldFormat)))
+                   if (File.Exists(rootVdiFileOldFormat) && File.Exists(prebundledVdiFileOldFormat))
                    {
                        try
                        {
@@ -809,7 +808,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                            File.Copy(prebundledVdiFileOldFormat, prebundledFileNewFormat);
                        }
                    }
-                   else if ((File.Exists(rootLargeFileOldFormat)) && (File.Exists(prebundledLargeFileOldFormat)))
+                   else if (File.Exists(rootLargeFileOldFormat) && File.Exists(prebundledLargeFileOldFormat))
                    {
                        bool restoreContainsVdi = Common.Utils.UpgradeAndroidFiles(rootLargeFileOldFormat,
                                                                                   prebundledLargeFileOldFormat,

@@ -107,10 +107,7 @@ namespace BrilaLix.hyperDroid.Installer
 
                     string dns = Oem.Instance.DNSValue;
 
-                    uint Tm1 = Oem.Instance.AndroidFeatureBits;
-                    string tm2 = Tm1.ToString();
-
-                    bootParam = String.Format("{0} armSwitch={1} VERSION={2} OEM={3} LANG={4} country={5} caCode={6} pcode={7} OEMFEATURES={8} DNS2={9} GUID={10}", bootParam, armSwitch, version, oem, lang, country, caCode, pCode, tm2, dns, userGuid);
+                    bootParam = String.Format("{0} armSwitch={1} VERSION={2} OEM={3} LANG={4} country={5} caCode={6} pcode={7} OEMFEATURES={8} DNS2={9} GUID={10}", bootParam, armSwitch, version, oem, lang, country, caCode, pCode, Oem.Instance.AndroidFeatureBits, dns, userGuid);
                     if (!caSelector.Equals(""))
                     {
                         Logger.Info("caSelector value present, appending in bootparams");
@@ -195,9 +192,8 @@ namespace BrilaLix.hyperDroid.Installer
 
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Strings.HKLMAndroidConfigRegKeyPath))
                 {
-                    ulong tm1 = Oem.Instance.WindowsOEMFeatures;
                     UInt32 lowFeatures, highFeatures;
-                    Features.GetHighLowFeatures(tm1, out highFeatures, out lowFeatures);
+                    Features.GetHighLowFeatures(Oem.Instance.WindowsOEMFeatures, out highFeatures, out lowFeatures);
                     key.SetValue("Features", lowFeatures, RegistryValueKind.DWord);
                     key.SetValue("FeaturesHigh", highFeatures, RegistryValueKind.DWord);
                     key.SetValue("GlRenderMode", installerProperties.GlRenderMode, RegistryValueKind.DWord);
@@ -246,11 +242,10 @@ namespace BrilaLix.hyperDroid.Installer
                     key.SetValue("TriggerMemoryTrimTimerInterval", 60000, RegistryValueKind.DWord);
 
                     SetLatLangInRegistry(key);
-                    uint tm2 = Oem.Instance.AndroidFeatureBits;
-                    int ControlBarValue = 1;
-                    if ((tm2 & 1u) == 1u)
-                        ControlBarValue = 0;
-                    key.SetValue("SoftControlBarEnabled", ControlBarValue, RegistryValueKind.DWord);
+                    int controlBarValue = 1;
+                    if ((Oem.Instance.AndroidFeatureBits & 1u) == 1u)
+                        controlBarValue = 0;
+                    key.SetValue("SoftControlBarEnabled", controlBarValue, RegistryValueKind.DWord);
                 }
 
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Strings.FrameBufferRegKeyPath))

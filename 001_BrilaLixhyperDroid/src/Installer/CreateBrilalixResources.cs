@@ -63,7 +63,7 @@ namespace BrilaLix.hyperDroid.Installer
                     string desktopPath = InstallerUtils.GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
                     string fullpath = Path.Combine(desktopPath, shortcutFileName);
 
-                    string iconPath = (installDir + "\\ProductLogo.ico");
+                    string iconPath = installDir + "\\ProductLogo.ico";
                     string launcherPath = Path.Combine(installDir, "HD-StartLauncher.exe");
 
                     //Create the desktop shortcut

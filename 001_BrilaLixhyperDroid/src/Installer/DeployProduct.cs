@@ -303,7 +303,7 @@ namespace BrilaLix.hyperDroid.Installer
 
             foreach (FileInfo file in dir.GetFiles())
             {
-                Logger.Info(file.FullName + "{0}", (DateTime.Now));
+                Logger.Info(file.FullName + "{0}", DateTime.Now);
                 try
                 {
                     file.MoveTo(Path.Combine(installerProperties.InstallDir, file.Name));
@@ -318,7 +318,7 @@ namespace BrilaLix.hyperDroid.Installer
                     catch (Exception e)
                     {
                         Logger.Info("Exception in file copy: ", e.ToString());
-                        return (int)(InstallerProperties.InstallFailureCodes.COPY_HDPLUS_DRIVER_FILES_TO_INSTALL_DIR_FAILED);
+                        return (int)InstallerProperties.InstallFailureCodes.COPY_HDPLUS_DRIVER_FILES_TO_INSTALL_DIR_FAILED;
                     }
                 }
             }

@@ -89,7 +89,7 @@ namespace BrilaLix.hyperDroid.Installer
             if (ret == false)
             {
                 installerProperties.GlMode = -1;
-                Logger.Error(string.Format("Error Occurred dx check failed"));
+                Logger.Error("Error Occurred dx check failed");
                 reason += Locale.Strings.GetLocalizedString(PreInstallCheckCode.DX_UNSUPPORTED.ToString()) + "\n";
                 SetBit(ref compatibiltyValue, (int)PreInstallCheckCode.DX_UNSUPPORTED - 1);
                 return;
@@ -333,7 +333,7 @@ namespace BrilaLix.hyperDroid.Installer
 
                 if (diskSpaceAvailable < spaceRequied)
                 {
-                    int diskSpaceReqInMB = (int)(spaceRequied) / (1024 * 1024);
+                    int diskSpaceReqInMB = (int)spaceRequied / (1024 * 1024);
 
                     Logger.Info("the install dir does not have space required");
                     reason = reason + Locale.Strings.GetLocalizedString(PreInstallCheckCode.INSUFFICIENT_DISKSPACE.ToString()) + " " + diskSpaceReqInMB + "MB in Drive " + targetDrv.Name + "\n";
@@ -353,7 +353,7 @@ namespace BrilaLix.hyperDroid.Installer
             {
                 Logger.Info("Checking for physical memory...");
                 string totalPhyiscalMem = Profile.GetSysInfo("Select TotalPhysicalMemory from Win32_ComputerSystem");
-                long phyiscalMem = (long)long.Parse(totalPhyiscalMem);
+                long phyiscalMem = long.Parse(totalPhyiscalMem);
                 long phyiscalMemoryReq = 1073741824;
 
                 if (phyiscalMem < phyiscalMemoryReq)

@@ -52,7 +52,7 @@ namespace BrilaLix.hyperDroid.Installer
             }
             else
             {
-                installerProperties.GenerateID = (InstallerUtils.InstallerUtils.GetPreviousGenerateIdValue() == 1) ? true : false;
+                installerProperties.GenerateID = InstallerUtils.InstallerUtils.GetPreviousGenerateIdValue() == 1;
             }
             InstallerUtils.InstallerUtils.SetGenerateIdValue(installerProperties.GenerateID ? 1 : 0);
             var modifiedArgs = ParseArgs(args, installerProperties);

@@ -199,8 +199,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
 
             // Replace @@USER_DEFINED_DIR@@ with the data directory path.
-            string confInTextProcessed = confInText;
-            confInTextProcessed = confInTextProcessed.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
+            string confInTextProcessed = confInText.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
 
             // Save BstkGlobal.xml.
             try
@@ -243,8 +242,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
 
             // Replace @@HD_PLUS_DEVICES_DLL_PATH@@ with where the dll is installed.
-            string bstkFileInTextProcessed = bstkFileInText;
-            bstkFileInTextProcessed = bstkFileInTextProcessed.Replace("@@HD_PLUS_DEVICES_DLL_PATH@@", SecurityElement.Escape(Path.Combine(installDir, "HD-Plus-Devices.dll")));
+            string bstkFileInTextProcessed = bstkFileInText.Replace("@@HD_PLUS_DEVICES_DLL_PATH@@", SecurityElement.Escape(Path.Combine(installDir, "HD-Plus-Devices.dll")));
 
             // Replace @@USER_DOCUMENTS_FOLDER@@ with current user's documents folder path.
             bstkFileInTextProcessed = bstkFileInTextProcessed.Replace("@@USER_DOCUMENTS_FOLDER@@", SecurityElement.Escape(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments)));
@@ -480,7 +478,6 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 string exeFile = System.IO.Path.Combine(installDir, "HD-Service.exe");
                 string vmName = "Android";
                 string displayName = Strings.AndroidServiceDisplayName;
-                string driverName = this.driverName;
                 string load = "demand";
 
                 try
@@ -723,8 +720,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 {
                     value = rkey.GetValue("DeleteFlag");
                 }
-                int intvalue = (int)value;
-                if (intvalue == 1)
+                if ((int)value == 1)
                 {
                     Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
                     return true;

@@ -258,8 +258,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 if (!existingApps.Contains(appPlayerJson[i].package))
                 {
-                    int sk = Array.IndexOf(sIgnoreEvents, appPlayerJson[i].package);
-                    if (sk == -1)
+                    if (Array.IndexOf(sIgnoreEvents, appPlayerJson[i].package) == -1)
                     {
                         AddToGameManagerJson(appPlayerJson[i].name, appPlayerJson[i].package, appPlayerJson[i].activity, appPlayerJson[i].img, appPlayerJson[i].version);
                     }

@@ -33,8 +33,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
         public static void SendInstallEvent(string type, string status, InstallerProperties installerProperties)
         {
-            Dictionary<string, string> p = new Dictionary<string, string>();
-            p = Utils.GetUserData();
+            Dictionary<string, string> p = Utils.GetUserData();
             p.Add("install_status", status);
             p.Add("guid", Utils.GetUserGUID());
             if (installerProperties != null)
@@ -95,8 +94,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
         public static void ReportFailure(int retCode,InstallerProperties installerProperties)
         {
-            Dictionary<string, string> p = new Dictionary<string, string>();
-            p = Utils.GetUserData();
+            Dictionary<string, string> p = Utils.GetUserData();
             p.Add("install_status", InstallStatus.FAILED.ToString());
             p.Add("guid", Utils.GetUserGUID());
             if (installerProperties != null)

@@ -33,8 +33,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         // the per-user folder used where the platform has no common one (Mono answers "" for those)
         static readonly Dictionary<int, Environment.SpecialFolder> sUserFolders = new Dictionary<int, Environment.SpecialFolder>
         {
-            { 0x0019, Environment.SpecialFolder.DesktopDirectory },
-            { 0x0016, Environment.SpecialFolder.StartMenu },
+            { CSIDL_COMMON_DESKTOPDIRECTORY, Environment.SpecialFolder.DesktopDirectory },
+            { CSIDL_COMMON_STARTMENU, Environment.SpecialFolder.StartMenu },
             { 0x002e, Environment.SpecialFolder.MyDocuments },
             { 0x0036, Environment.SpecialFolder.MyPictures }
         };

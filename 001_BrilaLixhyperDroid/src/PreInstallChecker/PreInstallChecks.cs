@@ -115,7 +115,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
                 {
                     installerProperties.GlMode = -1;
                 }
-                Logger.Error(string.Format("Error Occurred dx check failed"));
+                Logger.Error("Error Occurred dx check failed");
 
                 reason += Strings.GetLocalizedString(PreInstallCheckCode.DX_UNSUPPORTED.ToString()) + "\n";
 
@@ -153,8 +153,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
         //All error codes are bit encoded into compatibility variable and arranged from Right -> Left (LSB -> MSB)
         static void SetBit(ref int val, int position)
         {
-            int num = 1;
-            val = val | (num << position);
+            val = val | (1 << position);
         }
 
         void WinXP64UnSupportedCheck(ref string reason, ref int compatibiltyValue, string osName, string servicePack, string osArch)
@@ -240,7 +239,7 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
             {
                 Size += DirSize(di);
             }
-            return (Size);
+            return Size;
         }
 
         private long SpaceRequiredForBackUpData()
