@@ -110,7 +110,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     // The user is asked before the partial backup is removed. The result passes
                     // straight through: true means go on without a backup, and false means abort.
                     // The partial copies are deleted in either case.
-                    bool isBackupFailedDuringUpdate = PreserveAndroidUserDataFailed();
+                    bool continueWithoutBackup = PreserveAndroidUserDataFailed();
                     try
                     {
                         Directory.Delete(dataSparseTempPath, true);
@@ -129,7 +129,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     {
                         Logger.Error(e.Message);
                     }
-                    return isBackupFailedDuringUpdate;
+                    return continueWithoutBackup;
                 }
             }
             else if (isDataStoredInVdiLargeFile)
@@ -144,7 +144,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 catch (Exception e)
                 {
                     Logger.Error(e.Message);
-                    bool isBackupFailedDuringUpdate = PreserveAndroidUserDataFailed();
+                    bool continueWithoutBackup = PreserveAndroidUserDataFailed();
                     try
                     {
                         // File.Delete does not throw for a missing file, so the SDCard delete
@@ -156,7 +156,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     {
                         Logger.Error(e1.Message);
                     }
-                    return isBackupFailedDuringUpdate;
+                    return continueWithoutBackup;
                 }
             }
             // True is also returned when no known disk format is present, because there is nothing
@@ -205,7 +205,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         {
             Logger.Info("PreserveGadgetUserData Start");
             string gagdgetDataDirPath = Path.Combine(dataDir, "UserData");
-            string gadgetPath = Path.Combine(gagdgetDataDirPath, "InputMapper");
+            string inputMapperPath = Path.Combine(gagdgetDataDirPath, "InputMapper");
             string gadgetPathWithProfile = Path.Combine(gagdgetDataDirPath, "Gadget");
             string appsyncPath = Path.Combine(gagdgetDataDirPath, "appSync");
             string libraryPath = Path.Combine(gagdgetDataDirPath, "Library");
@@ -218,7 +218,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             string appsyncBackupPath = tempPath + "\\BST_" + InstallerUtils.GetDir(appsyncPath) + "_backup";
             string libraryBackupPath = tempPath + "\\BST_" + InstallerUtils.GetDir(libraryPath) + "_backup";
             string sharedFolderBackupPath = tempPath + "\\BST_" + InstallerUtils.GetDir(sharedFolderPath) + "_backup";
-            string gadgetBackupPath = tempPath + "\\BST_" + InstallerUtils.GetDir(gadgetPath) + "_backup";
+            string inputMapperBackupPath = tempPath + "\\BST_" + InstallerUtils.GetDir(inputMapperPath) + "_backup";
 
             if (!Directory.Exists(gadgetPathWithProfile))
             {
@@ -258,7 +258,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             CopyDir(appsyncPath, appsyncBackupPath, false);
             CopyDir(libraryPath, libraryBackupPath, false);
             CopyDir(sharedFolderPath, sharedFolderBackupPath, false);
-            CopyDir(gadgetPath, gadgetBackupPath, false);
+            CopyDir(inputMapperPath, inputMapperBackupPath, false);
         }
 
         /// <summary>
@@ -620,23 +620,22 @@ namespace BrilaLix.hyperDroid.InstallerUtils
            return true;
        }
        /// <summary>
-       /// The copy failure is logged and ignored, and this method always returns true. cacheDir is
-       /// the source in the backup, and cacheBackupDir is the target under dataDir.
+       /// The copy failure is logged and ignored, and this method always returns true.
        /// </summary>
        internal bool RestoreGameManagerDataDuringUpgrade(string backupDataDir, string dataDir)
        {
            Logger.Info("RestoreGameManagerData");
            string gameManagerDataDirPath = Path.Combine(backupDataDir, "UserData");
            string gameManagerDataDirDestPath = Path.Combine(dataDir, "UserData");
-           string cacheDir = Path.Combine(gameManagerDataDirPath, "Cache");
-           string cacheBackupDir = Path.Combine(gameManagerDataDirDestPath, "Cache");
+           string cacheSrcDir = Path.Combine(gameManagerDataDirPath, "Cache");
+           string cacheDestDir = Path.Combine(gameManagerDataDirDestPath, "Cache");
            try
            {
-               Common.Utils.CopyRecursive(cacheDir, cacheBackupDir);
+               Common.Utils.CopyRecursive(cacheSrcDir, cacheDestDir);
            }
            catch (Exception e)
            {
-               Logger.Error("Error when copying {0} to {1}", cacheDir, cacheBackupDir);
+               Logger.Error("Error when copying {0} to {1}", cacheSrcDir, cacheDestDir);
                Logger.Error(e.ToString());
            }
 

@@ -241,7 +241,7 @@ namespace BrilaLix.hyperDroid.Installer
                     key.SetValue("TriggerMemoryTrimThreshold", 700, RegistryValueKind.DWord);
                     key.SetValue("TriggerMemoryTrimTimerInterval", 60000, RegistryValueKind.DWord);
 
-                    SetLatLangInRegistry(key);
+                    SetLatLongInRegistry(key);
                     int controlBarValue = 1;
                     if ((Oem.Instance.AndroidFeatureBits & 1u) == 1u)
                         controlBarValue = 0;
@@ -362,7 +362,7 @@ namespace BrilaLix.hyperDroid.Installer
             }
         }
 
-        private void SetLatLangInRegistry(RegistryKey guestsAndroidConfigKey)
+        private void SetLatLongInRegistry(RegistryKey guestsAndroidConfigKey)
         {
             try
             {
@@ -375,11 +375,11 @@ namespace BrilaLix.hyperDroid.Installer
                 string latLong = jsonObject["latlong"].StringValue.Trim();
                 if (!string.IsNullOrEmpty(latLong))
                 {
-                    string lat = latLong.Substring(0, latLong.IndexOf(","));
-                    string lang = latLong.Substring(latLong.IndexOf(",") + 1);
-                    guestsAndroidConfigKey.SetValue("GpsLatitude", lat);
-                    guestsAndroidConfigKey.SetValue("GpsLongitude", lang);
-                    Logger.Info("GpsLatitude set to {0} and GpsLongitude set to {1}", lat, lang);
+                    string latitude = latLong.Substring(0, latLong.IndexOf(","));
+                    string longitude = latLong.Substring(latLong.IndexOf(",") + 1);
+                    guestsAndroidConfigKey.SetValue("GpsLatitude", latitude);
+                    guestsAndroidConfigKey.SetValue("GpsLongitude", longitude);
+                    Logger.Info("GpsLatitude set to {0} and GpsLongitude set to {1}", latitude, longitude);
                 }
             }
             catch (Exception ex)
@@ -393,13 +393,13 @@ namespace BrilaLix.hyperDroid.Installer
             Logger.Info("SetAutorunReg called");
             try
             {
-                string bstkeyLocation = @"Software\Microsoft\Windows\CurrentVersion\Run";
+                string runKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath))
                 {
                     string agentExe = Path.Combine(installerProperties.InstallDir, "HD-Agent.exe");
-                    RegistryKey runOnceKey = Registry.CurrentUser.CreateSubKey(bstkeyLocation);
-                    runOnceKey.SetValue("BrilaLix Agent", agentExe);
-                    runOnceKey.Close();
+                    RegistryKey runKey = Registry.CurrentUser.CreateSubKey(runKeyPath);
+                    runKey.SetValue("BrilaLix Agent", agentExe);
+                    runKey.Close();
                 }
 
             }

@@ -211,78 +211,78 @@ namespace BrilaLix.hyperDroid.Installer
         long SpaceRequiredForBackUpData()
         { 
             string dir = Path.Combine(installerProperties.DataDir, "Android");
-            string dataSparse0 = Path.Combine(dir, "Data.sparsefs");
-            string sdcardSparse0 = Path.Combine(dir, "SDCard.sparsefs");
-            string dataSparse = Path.Combine(dir, "Data.vdi");
-            string sdcardSparse = Path.Combine(dir, "SDCard.vdi");
+            string dataSparse = Path.Combine(dir, "Data.sparsefs");
+            string sdcardSparse = Path.Combine(dir, "SDCard.sparsefs");
+            string dataVdi = Path.Combine(dir, "Data.vdi");
+            string sdcardVdi = Path.Combine(dir, "SDCard.vdi");
             long fileSize = 0;
 
-            if (Directory.Exists(dataSparse0) && Directory.Exists(sdcardSparse0))
+            if (Directory.Exists(dataSparse) && Directory.Exists(sdcardSparse))
             {
-                fileSize += DirSize(new DirectoryInfo(sdcardSparse0));
-                fileSize += DirSize(new DirectoryInfo(dataSparse0));
+                fileSize += DirSize(new DirectoryInfo(sdcardSparse));
+                fileSize += DirSize(new DirectoryInfo(dataSparse));
             }
-            else if (File.Exists(dataSparse) && File.Exists(sdcardSparse))
+            else if (File.Exists(dataVdi) && File.Exists(sdcardVdi))
             {
-                var fileInfodataSparse = new FileInfo(dataSparse);
-                fileSize += fileInfodataSparse.Length;
+                var dataVdiInfo = new FileInfo(dataVdi);
+                fileSize += dataVdiInfo.Length;
 
-                var fileInfosdcardSparse = new FileInfo(sdcardSparse);
-                fileSize += fileInfosdcardSparse.Length;
+                var sdcardVdiInfo = new FileInfo(sdcardVdi);
+                fileSize += sdcardVdiInfo.Length;
             }
 
             installerProperties.AndroidDataSize = fileSize;
-            long spaceReqIfDataDirSame = 0;
-            if (Directory.Exists(dataSparse0) && Directory.Exists(sdcardSparse0))
+            long spaceRequired = 0;
+            if (Directory.Exists(dataSparse) && Directory.Exists(sdcardSparse))
             {
-                spaceReqIfDataDirSame = (long)(fileSize * 1.5);
+                spaceRequired = (long)(fileSize * 1.5);
             } 
-            return spaceReqIfDataDirSame;
+            return spaceRequired;
         }
 
         long SpaceRequiredForBackUpDataInTempIfPresent()
         { 
             string tempPreUpgradeEnv = Environment.GetEnvironmentVariable("TEMP");
-            string dataSparse0 = Path.Combine(tempPreUpgradeEnv, "BST_Data.sparsefs_backup");
-            string sdcardSparse0 = Path.Combine(tempPreUpgradeEnv, "BST_SDCard.sparsefs_backup");
-            string dataSparse = Path.Combine(tempPreUpgradeEnv, "Data.vdi_backup");
-            string sdcardSparse = Path.Combine(tempPreUpgradeEnv, "SDCard.vdi_backup");
+            string dataSparse = Path.Combine(tempPreUpgradeEnv, "BST_Data.sparsefs_backup");
+            string sdcardSparse = Path.Combine(tempPreUpgradeEnv, "BST_SDCard.sparsefs_backup");
+            string dataVdi = Path.Combine(tempPreUpgradeEnv, "Data.vdi_backup");
+            string sdcardVdi = Path.Combine(tempPreUpgradeEnv, "SDCard.vdi_backup");
             string tempDriveRoot = Directory.GetDirectoryRoot(tempPreUpgradeEnv);
             string dataDirDriveRoot = Directory.GetDirectoryRoot(installerProperties.DataDir);
             long fileSize = 0;
 
-            if (Directory.Exists(dataSparse0) && Directory.Exists(sdcardSparse0))
+            if (Directory.Exists(dataSparse) && Directory.Exists(sdcardSparse))
             {
-                fileSize += DirSize(new DirectoryInfo(sdcardSparse0));
-                fileSize += DirSize(new DirectoryInfo(dataSparse0));
+                fileSize += DirSize(new DirectoryInfo(sdcardSparse));
+                fileSize += DirSize(new DirectoryInfo(dataSparse));
             }
-            else if (File.Exists(dataSparse) && File.Exists(sdcardSparse))
+            else if (File.Exists(dataVdi) && File.Exists(sdcardVdi))
             {
-                var fileInfodataSparse = new FileInfo(dataSparse);
-                fileSize += fileInfodataSparse.Length;
+                var dataVdiInfo = new FileInfo(dataVdi);
+                fileSize += dataVdiInfo.Length;
 
-                var fileInfosdcardSparse = new FileInfo(sdcardSparse);
-                fileSize += fileInfosdcardSparse.Length;
+                var sdcardVdiInfo = new FileInfo(sdcardVdi);
+                fileSize += sdcardVdiInfo.Length;
             }
 
             installerProperties.AndroidDataSize = fileSize;
 
-            long spaceReqIfDataDirSame = 0;
+            long spaceRequired = 0;
             if (!(tempDriveRoot.Equals(dataDirDriveRoot, StringComparison.OrdinalIgnoreCase)))
             {
                 Logger.Info("The temp root dir {0} and dataDir root dir {1} are NOT same", tempDriveRoot, dataDirDriveRoot);
-                spaceReqIfDataDirSame = fileSize;
+                spaceRequired = fileSize;
             }
             else
             {
                 Logger.Info("The temp root dir {0} and dataDir root dir {1} are same will use move operation", tempDriveRoot, dataDirDriveRoot);
             }
 
-            if (Directory.Exists(dataSparse0) && Directory.Exists(sdcardSparse0))
+            if (Directory.Exists(dataSparse) && Directory.Exists(sdcardSparse))
             {
-                spaceReqIfDataDirSame = (long)(fileSize * 1.5);
+                spaceRequired = (long)(fileSize * 1.5);
             }
-            return spaceReqIfDataDirSame;
+            return spaceRequired;
         }
 
         void CheckDiskSpace(ref string reason, ref int compatibiltyValue)

@@ -264,17 +264,17 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 if (installerProperties.IsPartialUpgrade)
                 {
                     string startTag = "<HardDisks>";
-                    string startTag2 = "</AttachedDevice>";
+                    string endTag = "</AttachedDevice>";
 
                     int startIndex = bstkFileInTextProcessed.IndexOf(startTag) + startTag.Length + 1;
-                    int startIndex2 = bstkFileInTextProcessed.LastIndexOf(startTag2) + startTag2.Length + 1;
+                    int endIndex = bstkFileInTextProcessed.LastIndexOf(endTag) + endTag.Length + 1;
 
                     string partialParam1 = "\n" + "\t\t<HardDisk uuid=\"{26872de0-065d-403e-b019-fa04012faa87}\" location=\"Update.vdi\" format=\"VDI\" type=\"Normal\"/>";
 
                     string partialParam2 = "\n" + "\t\t<AttachedDevice type=\"HardDisk\" port=\"5\" device=\"0\">\n\t\t  <Image uuid=\"{26872de0-065d-403e-b019-fa04012faa87}\"/>\n\t\t</AttachedDevice>";
 
-                    //add param2 first as we need to add it from the end so as to not vitiate startIndex2
-                    bstkFileInTextProcessed = bstkFileInTextProcessed.Insert(startIndex2, partialParam2);
+                    //add param2 first as we need to add it from the end so as to not vitiate endIndex
+                    bstkFileInTextProcessed = bstkFileInTextProcessed.Insert(endIndex, partialParam2);
                     bstkFileInTextProcessed = bstkFileInTextProcessed.Insert(startIndex, partialParam1);
                 }
             }
@@ -284,13 +284,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 return false;
             }
 
-            XmlDocument bstkFileInTextToSave;
+            XmlDocument bstkXml;
             try
             {
                 // Save Android.bstk.orig.
-                bstkFileInTextToSave = new XmlDocument();
-                bstkFileInTextToSave.LoadXml(bstkFileInTextProcessed);
-                bstkFileInTextToSave.Save(bstkFileOrig);
+                bstkXml = new XmlDocument();
+                bstkXml.LoadXml(bstkFileInTextProcessed);
+                bstkXml.Save(bstkFileOrig);
             }
             catch (Exception e)
             {

@@ -11,7 +11,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
     static class GmJsonUtils
     {
         #region private variables
-        private static string[] sIgnoreEvents = new string[]
+        private static string[] sIgnoredPackages = new string[]
             {
                 "com.brilalix.help",
                 "com.facebook.katana",
@@ -258,7 +258,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 if (!existingApps.Contains(appPlayerJson[i].package))
                 {
-                    if (Array.IndexOf(sIgnoreEvents, appPlayerJson[i].package) == -1)
+                    if (Array.IndexOf(sIgnoredPackages, appPlayerJson[i].package) == -1)
                     {
                         AddToGameManagerJson(appPlayerJson[i].name, appPlayerJson[i].package, appPlayerJson[i].activity, appPlayerJson[i].img, appPlayerJson[i].version);
                     }
@@ -271,46 +271,46 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             GMAppInfo appInfo = null;
 
             string fileName = package + ".png";
-            string mQuadImagePath = Path.Combine(Strings.GadgetDir, icon);
-            string mQuadImagePath2 = Path.Combine(Strings.GameManagerHomeDir, fileName);
+            string gadgetIconPath = Path.Combine(Strings.GadgetDir, icon);
+            string gmIconPath = Path.Combine(Strings.GameManagerHomeDir, fileName);
             try
             {
-                File.Copy(mQuadImagePath, mQuadImagePath2, true);
+                File.Copy(gadgetIconPath, gmIconPath, true);
             }
             catch (Exception exc)
             {
                 Logger.Error("There occured an error while copying image...Err : " + exc.ToString());
             }
-            string iconUrl = Utils.GetFileURI(mQuadImagePath2);
+            string iconUrl = Utils.GetFileURI(gmIconPath);
             appInfo = new GMAppInfo(appName, iconUrl, package, activity, "", "", version);
             Logger.Debug("Adding to installedApps json");
             if (appInfo != null)
             {
-                GMAppsManager gmImageManager = new GMAppsManager(GMAppsManager.JSON_TYPE_INSTALLED_APPS);
-                gmImageManager.AddToJson(appInfo);
-                gmImageManager.UpdateAppTimeStamp(appInfo.package);
+                GMAppsManager gmAppsManager = new GMAppsManager(GMAppsManager.JSON_TYPE_INSTALLED_APPS);
+                gmAppsManager.AddToJson(appInfo);
+                gmAppsManager.UpdateAppTimeStamp(appInfo.package);
             }
         }
         #endregion
         public static App[] GetJson(IJSonObject input)
         {
             Logger.Info("Converting json string to object array");
-            App[] i = new App[input.Length];
-            for (int x = 0; x < input.Length; x++)
+            App[] apps = new App[input.Length];
+            for (int i = 0; i < input.Length; i++)
             {
-                i[x] = new App(input[x]);
+                apps[i] = new App(input[i]);
             }
-            return i;
+            return apps;
         }
         public static AppPlayerJson[] GetAppPlayerJson(IJSonObject input)
         {
             Logger.Info("Converting app Player json string to object array");
-            AppPlayerJson[] i = new AppPlayerJson[input.Length];
-            for (int x = 0; x < input.Length; x++)
+            AppPlayerJson[] apps = new AppPlayerJson[input.Length];
+            for (int i = 0; i < input.Length; i++)
             {
-                i[x] = new AppPlayerJson(input[x]);
+                apps[i] = new AppPlayerJson(input[i]);
             }
-            return i;
+            return apps;
         }
 
 

@@ -71,12 +71,12 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 		private static App[] getJson(IJSonObject input)
 		{
             Logger.Info("Converting json string to object array");
-			App[] i = new App[input.Length];
-			for (int x = 0; x < input.Length; x++ )
+			App[] apps = new App[input.Length];
+			for (int i = 0; i < input.Length; i++ )
 			{
-				i[x] = new App(input[x]);
+				apps[i] = new App(input[i]);
 			}
-			return i;
+			return apps;
 		}
 
 		private static void WriteJson(App[] json, IJSonWriter writer)

@@ -390,9 +390,9 @@ namespace BrilaLix.hyperDroid.PreInstallChecker
                 Logger.Info("Checking for physical memory...");
 
                 string physicalMemory = Profile.GetSysInfo("Select TotalPhysicalMemory from Win32_ComputerSystem");
-                long totallymem = long.Parse(physicalMemory);
+                long totalMemory = long.Parse(physicalMemory);
                 const long ONE_GB_IN_BYTES = 1073741824;
-                if (totallymem < ONE_GB_IN_BYTES)
+                if (totalMemory < ONE_GB_IN_BYTES)
                 {
 
                     reason += Strings.GetLocalizedString(PreInstallCheckCode.INSUFFICIENT_PHYSICALMEMORY.ToString()) + "\n";
